@@ -29,8 +29,6 @@ namespace RenleTo {
             "laH1UxpLp5vvH7idoqkYxaR5fZzI/9/nNsd+XZYq+74KN9qLHAOBuDQzFZ1XZFRHdpLbiDCHYuogr+7cTVKr2Hdekx9FdeQCBleb" +
             "5FoBLM=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
-        public RenleToExt() { }
-
         public override string UpdateUrl { get { return UpdateFile; } }
 
         /// <summary>
