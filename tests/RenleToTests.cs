@@ -21,7 +21,7 @@ namespace RenleTo.Tests {
         public RenleToTests() {
             KeePass.Program.CommonInit();
             mf = new MainForm();
-            var h = mf.Handle;
+            _ = mf.Handle;
             db = mf.ActiveDatabase;
             db.New(new IOConnectionInfo(), new CompositeKey());
             host = Mock.Of<IPluginHost>(x => x.MainWindow == mf && x.Database == db);
